@@ -1,0 +1,32 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Styling;
+namespace Gardador.Avalonia.Views;
+
+public class LoginView : UserControl
+{
+
+    public LoginView()
+    {
+        InitializeComponent();
+    }
+
+    [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(
+        bool loadXaml = true
+    )
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }}
