@@ -80,3 +80,15 @@ public static class DraftStore
         Save();
     }
 }
+
+/// <summary>Строка отложенного заказа.</summary>
+public sealed class DraftItem
+{
+    public string SupplierPriceId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Supplier { get; set; } = "";
+    public string? Barcode { get; set; }
+    public decimal Price { get; set; }
+    public decimal Qty { get; set; }
+    public decimal LineSum => Price * Qty;
+}

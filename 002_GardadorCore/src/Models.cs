@@ -112,3 +112,124 @@ public sealed class BuyerOrderItemReq
     [JsonPropertyName("barcode")]
     public string? Barcode { get; set; }
 }
+
+public sealed class LoginRequest
+{
+    [JsonPropertyName("username")]
+    public string Username { get; set; } = "";
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; } = "";
+}
+
+public sealed class LoginResponse
+{
+    [JsonPropertyName("token")]
+    public string? Token { get; set; }
+
+    [JsonPropertyName("role")]
+    public string? Role { get; set; }
+}
+
+public sealed class BuyerReportLineDto
+{
+    [JsonPropertyName("order_id")]
+    public string? OrderId { get; set; }
+
+    [JsonPropertyName("order_date")]
+    public DateTime? OrderDate { get; set; }
+
+    [JsonPropertyName("global_sign")]
+    public string? GlobalSign { get; set; }
+
+    [JsonPropertyName("supplier")]
+    public string? Supplier { get; set; }
+
+    [JsonPropertyName("location")]
+    public string? Location { get; set; }
+
+    [JsonPropertyName("item_name")]
+    public string? ItemName { get; set; }
+
+    [JsonPropertyName("item_code")]
+    public string? ItemCode { get; set; }
+
+    [JsonPropertyName("qty")]
+    public decimal Qty { get; set; }
+
+    [JsonPropertyName("unit_price")]
+    public decimal UnitPrice { get; set; }
+
+    [JsonPropertyName("sum")]
+    public decimal Sum { get; set; }
+
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+}
+
+public sealed class AiReportRequest
+{
+    [JsonPropertyName("prompt")]
+    public string Prompt { get; set; } = "";
+
+    [JsonPropertyName("token")]
+    public string? Token { get; set; }
+
+    [JsonPropertyName("format")]
+    public string Format { get; set; } = "docx";
+}
+
+/// <summary>Файл, который вернул ИИ-сервис.</summary>
+public sealed class AiReportResult
+{
+    public byte[] Content { get; set; } = [];
+    public string FileName { get; set; } = "";
+}
+
+public sealed class BuyerOrderCreateRequest
+{
+    [JsonPropertyName("global_sign")]
+    public string? GlobalSign { get; set; }
+
+    [JsonPropertyName("location_id")]
+    public string? LocationId { get; set; }
+
+    [JsonPropertyName("comment")]
+    public string? Comment { get; set; }
+
+    [JsonPropertyName("items")]
+    public List<BuyerOrderItemReq> Items { get; set; } = new();
+}
+
+public sealed class BuyerOrderResponse
+{
+    [JsonPropertyName("order_id")]
+    public string? OrderId { get; set; }
+
+    [JsonPropertyName("global_sign")]
+    public string? GlobalSign { get; set; }
+
+    [JsonPropertyName("items_count")]
+    public int ItemsCount { get; set; }
+
+    [JsonPropertyName("total_amount")]
+    public decimal TotalAmount { get; set; }
+}
+
+public sealed class BuyerLocationDto
+{
+    [JsonPropertyName("buyer_location_id")]
+    public string? BuyerLocationId { get; set; }
+
+    [JsonPropertyName("address")]
+    public string? Address { get; set; }
+
+    [JsonPropertyName("code")]
+    public string? Code { get; set; }
+
+    [JsonPropertyName("is_default")]
+    public bool IsDefault { get; set; }
+
+    /// <summary>Label for lists: the address.</summary>
+    public override string ToString() => Address ?? "";
+}

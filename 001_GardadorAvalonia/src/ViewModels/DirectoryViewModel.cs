@@ -17,13 +17,15 @@ namespace Gardador.Avalonia.ViewModels
         /// <summary>
         /// Unknown roles are shown as they are; a null role gives an empty label.
         /// </summary>
-        public string RoleLabel => Session.Current.Role switch
+        public string RoleLabel => RoleText(Session.Current.Role);
+
+        internal static string RoleText(string? role) => role switch
         {
             "buyer" => "Покупатель",
             "supplier" => "Поставщик",
             "manager" => "Менеджер",
             "admin" => "Администратор",
-            _ => Session.Current.Role ?? ""
+            _ => role ?? ""
         };
 
         public ObservableCollection<BuyerLocationDto> Locations { get; } = new();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,53 +48,11 @@ public partial class OrdersViewModel : ViewModelBase
             // 1) черновики
             foreach (var d in DraftStore.All)
             {
-                Orders.Add(new OrderSummary
-                {
-                    Date = d.CreatedAt.ToString("dd.MM.yyyy"),
-                    Number = d.Number,
-                    Supplier = string.Join(", ", d.Items.Select(i => i.Supplier).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()),
-                    Location = d.LocationAddress ?? "",
-                    Status = "Не отправлен",
-                    ItemsCount = d.ItemsCount,
-                    Sum = d.Total,
-                    Items = new ObservableCollection<OrderItemRow>(d.Items.Select(i => new OrderItemRow
-                    {
-                        Name = i.Name, Qty = i.Qty, Price = i.Price, Sum = i.LineSum,
-                        SupplierPriceId = i.SupplierPriceId, Barcode = i.Barcode
-                    })),
-                    IsDraft = true, DraftId = d.Id,
-                    LocationId = d.LocationId, Comment = d.Comment
-                });
+                Orders.Add(FromDraft(d));
             }
 
             // 2) с бэкенда — история за два года
-            var to = DateTime.Today;
-            // Example: on 15.03.2025 the range starts 15.03.2023; the report call gets both bounds
-            // as dates at midnight.
-            var from = to.AddMonths(-24);
-            var lines = await _api.GetBuyerReportAsync(from, to);
-            // Server rows are flat lines; grouping by OrderId rebuilds one order per group, newest
-            // first, with undated orders last.
-            foreach (var g in lines.GroupBy(l => l.OrderId).OrderByDescending(x => x.First().OrderDate ?? DateTime.MinValue))
-            {
-                var first = g.First();
-                Orders.Add(new OrderSummary
-                {
-                    Date = first.OrderDate?.ToLocalTime().ToString("dd.MM.yyyy") ?? "",
-                    Number = first.GlobalSign ?? "",
-                    Supplier = string.Join(", ", g.Select(x => x.Supplier).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()),
-                    Location = first.Location ?? "",
-                    Status = first.Status ?? "",
-                    ItemsCount = g.Count(),
-                    Sum = g.Sum(x => x.Sum),
-                    Items = new ObservableCollection<OrderItemRow>(g.Select(l => new OrderItemRow
-                    {
-                        Name = l.ItemName ?? "", Code = l.ItemCode ?? "",
-                        Qty = l.Qty, Price = l.UnitPrice, Sum = l.Sum
-                    })),
-                    OrderId = g.Key
-                });
-            }
+            foreach (var o in await ServerOrdersAsync(_api)) Orders.Add(o);
             // Drafts are added before server orders, so the first draft is selected when any
             // exist.
             SelectedOrder = Orders.FirstOrDefault();
@@ -113,26 +72,15 @@ public partial class OrdersViewModel : ViewModelBase
         try
         {
             Busy = true;
-            var req = new BuyerOrderCreateRequest
-            {
-                GlobalSign = o.Number.StartsWith("EX-", StringComparison.OrdinalIgnoreCase) ? o.Number : null,
-                LocationId = o.LocationId,
-                Comment = o.Comment,
-                Items = o.Items.Select(i => new BuyerOrderItemReq
-                {
-                    SupplierPriceId = i.SupplierPriceId ?? "",
-                    Qty = (double)i.Qty,
-                    ItemName = i.Name,
-                    Barcode = i.Barcode
-                }).ToList()
-            };
+            var req = BuildRequest(o);
             var res = await _api.CreateOrderAsync(req);
             // The draft is removed only after the server call returns, so a failed send keeps it
             // for another try.
             if (o.DraftId != null) DraftStore.Remove(o.DraftId);
-            Status = $"✓ Заказ {res.GlobalSign ?? res.OrderId} отправлен ({res.ItemsCount} поз., {res.TotalAmount:N2}).";
-            // Reloading clears Status, so the success text is saved and restored after the reload.
+            var done = $"✓ Заказ {res.GlobalSign ?? res.OrderId} отправлен ({res.ItemsCount} поз., {res.TotalAmount:N2}).";
+            // Reloading clears Status, so the success text is set after the reload.
             await LoadAsync();
+            Status = done;
         }
         catch (System.Exception ex) { Status = "Ошибка отправки: " + ex.Message; }
         finally { Busy = false; }
@@ -149,6 +97,72 @@ public partial class OrdersViewModel : ViewModelBase
         await LoadAsync();
         Status = "Черновик удалён.";
     }
+
+    internal static OrderSummary FromDraft(DraftOrder d) => new()
+    {
+        Date = d.CreatedAt.ToString("dd.MM.yyyy"),
+        Number = d.Number,
+        Supplier = string.Join(", ", d.Items.Select(i => i.Supplier).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()),
+        Location = d.LocationAddress ?? "",
+        Status = "Не отправлен",
+        ItemsCount = d.ItemsCount,
+        Sum = d.Total,
+        Items = new ObservableCollection<OrderItemRow>(d.Items.Select(i => new OrderItemRow
+        {
+            Name = i.Name, Qty = i.Qty, Price = i.Price, Sum = i.LineSum,
+            SupplierPriceId = i.SupplierPriceId, Barcode = i.Barcode
+        })),
+        IsDraft = true, DraftId = d.Id,
+        LocationId = d.LocationId, Comment = d.Comment
+    };
+
+    /// <summary>Server orders of the last two years, one per OrderId (OrdersViewModel, InvoicesViewModel).</summary>
+    internal static async Task<List<OrderSummary>> ServerOrdersAsync(ApiClient api)
+    {
+        var to = DateTime.Today;
+        // Example: on 15.03.2025 the range starts 15.03.2023; the report call gets both bounds
+        // as dates at midnight.
+        var from = to.AddMonths(-24);
+        var lines = await api.GetBuyerReportAsync(from, to);
+        // Server rows are flat lines; grouping by OrderId rebuilds one order per group, newest
+        // first, with undated orders last.
+        return lines.GroupBy(l => l.OrderId).OrderByDescending(x => x.First().OrderDate ?? DateTime.MinValue)
+            .Select(g =>
+            {
+                var first = g.First();
+                return new OrderSummary
+                {
+                    Date = first.OrderDate?.ToLocalTime().ToString("dd.MM.yyyy") ?? "",
+                    Number = first.GlobalSign ?? "",
+                    Supplier = string.Join(", ", g.Select(x => x.Supplier).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()),
+                    Location = first.Location ?? "",
+                    Status = first.Status ?? "",
+                    ItemsCount = g.Count(),
+                    Sum = g.Sum(x => x.Sum),
+                    Items = new ObservableCollection<OrderItemRow>(g.Select(l => new OrderItemRow
+                    {
+                        Name = l.ItemName ?? "", Code = l.ItemCode ?? "",
+                        Qty = l.Qty, Price = l.UnitPrice, Sum = l.Sum
+                    })),
+                    OrderId = g.Key
+                };
+            }).ToList();
+    }
+
+    /// <summary>The "EX-" number reserved by the server is sent as the global sign.</summary>
+    internal static BuyerOrderCreateRequest BuildRequest(OrderSummary o) => new()
+    {
+        GlobalSign = o.Number.StartsWith("EX-", StringComparison.OrdinalIgnoreCase) ? o.Number : null,
+        LocationId = o.LocationId,
+        Comment = o.Comment,
+        Items = o.Items.Select(i => new BuyerOrderItemReq
+        {
+            SupplierPriceId = i.SupplierPriceId ?? "",
+            Qty = (double)i.Qty,
+            ItemName = i.Name,
+            Barcode = i.Barcode
+        }).ToList()
+    };
 
     /// <summary>Скачивает DBF-накладную по выбранному (уже отправленному) заказу.</summary>
     public async Task<InvoiceDbfResult?> FetchInvoiceAsync()
@@ -167,6 +181,37 @@ public partial class OrdersViewModel : ViewModelBase
         catch (System.Exception ex) { Status = "Ошибка: " + ex.Message; return null; }
         finally { Busy = false; }
     }
+}
+
+/// <summary>Заказ в списке: локальный черновик или заказ с сервера.</summary>
+public class OrderSummary
+{
+    public string Date { get; set; } = "";
+    public string Number { get; set; } = "";
+    public string Supplier { get; set; } = "";
+    public string Location { get; set; } = "";
+    public string Status { get; set; } = "";
+    public int ItemsCount { get; set; }
+    public decimal Sum { get; set; }
+    public ObservableCollection<OrderItemRow> Items { get; set; } = new();
+    public bool IsDraft { get; set; }
+    public string? DraftId { get; set; }
+    public string? LocationId { get; set; }
+    public string? Comment { get; set; }
+    public string? OrderId { get; set; }
+    /// <summary>Заголовок карточки заказа.</summary>
+    public string Title => (IsDraft ? "Черновик " : "Заказ ") + Number;
+}
+
+public class OrderItemRow
+{
+    public string Name { get; set; } = "";
+    public string Code { get; set; } = "";
+    public decimal Qty { get; set; }
+    public decimal Price { get; set; }
+    public decimal Sum { get; set; }
+    public string? SupplierPriceId { get; set; }
+    public string? Barcode { get; set; }
 }
 
 public class PlaceholderPageViewModel : ViewModelBase

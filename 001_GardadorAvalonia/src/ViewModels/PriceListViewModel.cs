@@ -74,16 +74,20 @@ public partial class PriceListViewModel : ViewModelBase
             Locations.Clear();
             foreach (var l in locs) Locations.Add(l);
 
-            // Своя площадка заказа запоминается: сначала она, иначе «основная».
-            var savedId = SettingsStore.Current.DefaultLocationId;
-            // The order of preference is the saved location, then the buyer's default, then the
-            // first one.
-            var pick = Locations.FirstOrDefault(l => l.BuyerLocationId == savedId)
-                   ?? Locations.FirstOrDefault(l => l.IsDefault)
-                   ?? Locations.FirstOrDefault();
-            SelectedLocation = pick;
+            SelectedLocation = PickLocation(Locations);
         }
         catch { }
+    }
+
+    internal static BuyerLocationDto? PickLocation(IList<BuyerLocationDto> locations)
+    {
+        // Своя площадка заказа запоминается: сначала она, иначе «основная».
+        var savedId = SettingsStore.Current.DefaultLocationId;
+        // The order of preference is the saved location, then the buyer's default, then the
+        // first one.
+        return locations.FirstOrDefault(l => l.BuyerLocationId == savedId)
+               ?? locations.FirstOrDefault(l => l.IsDefault)
+               ?? locations.FirstOrDefault();
     }
 
     [RelayCommand]

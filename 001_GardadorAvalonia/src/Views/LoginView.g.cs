@@ -11,22 +11,11 @@ using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 namespace Gardador.Avalonia.Views;
 
-public class LoginView : UserControl
+public partial class LoginView : UserControl
 {
 
     public LoginView()
     {
         InitializeComponent();
     }
-
-    [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(
-        bool loadXaml = true
-    )
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }}
+}

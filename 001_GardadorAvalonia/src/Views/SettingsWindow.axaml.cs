@@ -9,7 +9,7 @@ using Gardador.Core;
 
 namespace Gardador.Avalonia.Views;
 
-public class SettingsWindow : Window
+public partial class SettingsWindow : Window
 {
     public SettingsWindow()
     {

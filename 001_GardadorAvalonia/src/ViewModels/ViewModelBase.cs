@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Gardador.Avalonia.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}
