@@ -10,7 +10,7 @@ namespace Gardador.Tests;
 
 public class PriceListTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task SearchPickAddAndSaveDraft()
     {
         await TestEnv.LoginAsync();
@@ -50,7 +50,7 @@ public class PriceListTests
         Assert.Equal(0, vm.CartTotal);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task TradeNameGroupsDosages()
     {
         await TestEnv.LoginAsync();

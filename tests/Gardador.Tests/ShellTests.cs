@@ -28,7 +28,7 @@ public class ShellTests
         restored.Close();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task LoginLogoutAndTabs()
     {
         Session.Current.Clear();

@@ -25,6 +25,7 @@ public static class TestEnv
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         var app = StubServer.Build(new[] { "--urls", "http://127.0.0.1:0" });
@@ -38,12 +39,12 @@ public static class TestEnv
         AppBuilder.Configure<Gardador.Avalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     /// <summary>Logs the stub user in and fills Session.Current, as LoginViewModel does.</summary>
-    public static async Task LoginAsync()
+    public static async Task LoginAsync(string user = User, string password = Password)
     {
-        var res = await new ApiClient().LoginAsync(User, Password);
+        var res = await new ApiClient().LoginAsync(user, password);
         Session.Current.Token = res.Token;
         Session.Current.Role = res.Role;
-        Session.Current.Username = User;
+        Session.Current.Username = user;
     }
 
     public static void ClearDrafts()
@@ -63,17 +64,20 @@ public static class TestEnv
         }
     }
 
-    /// <summary>Saves a draft through the price list the way a user does.</summary>
-    public static async Task<DraftOrder> SaveDraftAsync(string search, decimal qty)
+    /// <summary>Saves a draft through the price list the way a user does: search, pick, add, save.</summary>
+    public static async Task<DraftOrder> SaveDraftAsync(params (string Search, decimal Qty)[] lines)
     {
         var vm = new PriceListViewModel();
         await Until(() => vm.BaseNames.Count > 0 && vm.Locations.Count > 0);
-        vm.Search = search;
-        await vm.SearchCommand.ExecuteAsync(null);
-        vm.SelectedBaseName = vm.BaseNames[0];
-        vm.SelectedMg ??= vm.MgOptions[0];
-        vm.SelectedOffer!.OrderQty = qty;
-        vm.AddToOrderCommand.Execute(null);
+        foreach (var (search, qty) in lines)
+        {
+            vm.Search = search;
+            await vm.SearchCommand.ExecuteAsync(null);
+            vm.SelectedBaseName = vm.BaseNames[0];
+            vm.SelectedMg ??= vm.MgOptions[0];
+            vm.SelectedOffer!.OrderQty = qty;
+            vm.AddToOrderCommand.Execute(null);
+        }
         await vm.SaveDraftCommand.ExecuteAsync(null);
         return DraftStore.All[0];
     }
