@@ -27,7 +27,7 @@ public sealed class DraftOrder
 public static class DraftStore
 {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GardadorAvalonia");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GardadorAvalonia");
     private static readonly string File = Path.Combine(Dir, "drafts.json");
 
     private sealed class Box { public List<DraftOrder> Drafts { get; set; } = new(); }

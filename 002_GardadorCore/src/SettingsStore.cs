@@ -21,7 +21,7 @@ public sealed class AppSettings
 public static class SettingsStore
 {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GardadorAvalonia");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GardadorAvalonia");
     private static readonly string File = Path.Combine(Dir, "settings.json");
 
     public static AppSettings Current { get; } = Load();

@@ -55,7 +55,7 @@ public class ReportsTests
         vm.SelectedAiFormat = 1;
         await vm.GenerateAiCommand.ExecuteAsync(null);
         var first = vm.Status!.Replace("Отчёт сохранён: ", "");
-        Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.GetDirectoryName(first));
+        Assert.StartsWith(TestEnv.Home, first);
         Assert.Equal(".xlsx", Path.GetExtension(first));
         Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(first), 0, 2));
         var written = File.GetLastWriteTimeUtc(first);

@@ -24,8 +24,6 @@ public static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Path.Combine(Home, ".config"));
-        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         var app = StubServer.Build(new[] { "--urls", "http://127.0.0.1:0" });

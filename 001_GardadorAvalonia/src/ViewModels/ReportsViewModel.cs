@@ -104,7 +104,7 @@ public partial class ReportsViewModel : ViewModelBase
             var file = await _api.GenerateAiReportAsync(AiPrompt.Trim(), format);
 
             // Сохраняем файл в папку Документы, чтобы пользователь мог найти его сразу после генерации.
-            var dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             // Every character that the OS forbids in a file name becomes "_", so a server-supplied
             // name with a path separator can't leave Documents. For example, "a/b.docx" turns into
             // "a_b.docx" on Unix.
