@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Gardador.Avalonia.ViewModels;
 using Gardador.Avalonia.Views;
 using Gardador.Core;
@@ -48,6 +50,34 @@ public class PriceListTests
         Assert.Equal(5, d.Items[0].Qty);
         Assert.Empty(vm.Cart);
         Assert.Equal(0, vm.CartTotal);
+    }
+
+    [AvaloniaFact]
+    public async Task FailedConsigneeListIsShownAndKeepsTheDraftUnsaved()
+    {
+        // A server whose consignee list fails (after the search has answered) while the rest works.
+        var searched = new TaskCompletionSource();
+        var server = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        server.MapGet("/api/buyer/price-lists", () => Results.Json(Array.Empty<object>()));
+        server.MapGet("/api/supplier-prices/summary", () => { searched.TrySetResult(); return Results.Json(new { summary = Array.Empty<object>(), total_drugs = 0 }); });
+        server.MapGet("/api/buyer/locations", async () => { await searched.Task; return Results.StatusCode(500); });
+        server.MapGet("/api/buyer/global-sign/next", () => Results.Json(new { global_sign = "EX-900001" }));
+        await server.StartAsync();
+        await TestEnv.LoginAsync();
+        TestEnv.ClearDrafts();
+        CartService.Instance.Add(new PriceItem { SupplierPriceId = "sp-101", Price = 10m }, 2);
+        SettingsStore.Current.ApiBaseUrl = server.Urls.First();
+        var vm = new PriceListViewModel();
+        SettingsStore.Current.ApiBaseUrl = null;
+
+        await TestEnv.Until(() => vm.Status != null);
+        Assert.Contains("грузополучателей", vm.Status);
+        await vm.SaveDraftCommand.ExecuteAsync(null);
+        Assert.StartsWith("Заказ не сохранён: ", vm.Status);
+        Assert.Empty(DraftStore.All);
+        Assert.Single(vm.Cart);
+        TestEnv.ClearDrafts();
+        await server.StopAsync();
     }
 
     [AvaloniaFact]

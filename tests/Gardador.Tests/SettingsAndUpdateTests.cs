@@ -41,6 +41,14 @@ public class SettingsAndUpdateTests
             Assert.Equal(1.25, saved.UiScale);
             Assert.Equal("loc-1", saved.DefaultLocationId);
             Assert.Equal(1, new SettingsViewModel().ThemeIndex);
+
+            // With the consignee list unreachable, saving keeps the chosen default consignee.
+            SettingsStore.Current.ApiBaseUrl = "http://127.0.0.1:1";
+            var offline = new SettingsWindow { DataContext = new SettingsViewModel() };
+            offline.Show();
+            offline.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Сохранить")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("loc-1", SettingsStore.Current.DefaultLocationId);
         }
         finally
         {

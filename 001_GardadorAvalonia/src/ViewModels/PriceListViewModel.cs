@@ -76,7 +76,7 @@ public partial class PriceListViewModel : ViewModelBase
 
             SelectedLocation = PickLocation(Locations);
         }
-        catch { }
+        catch (Exception ex) { Status = _locationsError = ex.Message; }
     }
 
     internal static BuyerLocationDto? PickLocation(IList<BuyerLocationDto> locations)
@@ -93,7 +93,8 @@ public partial class PriceListViewModel : ViewModelBase
     [RelayCommand]
     private async Task SearchAsync()
     {
-        Status = null;
+        // A failed consignee list stays in view; the start-up search must not wipe it.
+        Status = _locationsError;
         try
         {
             Busy = true;
@@ -239,6 +240,8 @@ public partial class PriceListViewModel : ViewModelBase
     private async Task SaveDraftAsync()
     {
         if (_cart.Count == 0) { Status = "Заказ пуст — добавьте позиции."; return; }
+        // Without the consignee list the draft would go to whatever address the server defaults to.
+        if (SelectedLocation is null && _locationsError is not null) { Status = "Заказ не сохранён: " + _locationsError; return; }
         try
         {
             Busy = true;
@@ -271,6 +274,7 @@ public partial class PriceListViewModel : ViewModelBase
     [ObservableProperty] private BuyerPriceListDto? _selectedPriceList;   // «Все прайсы» / конкретный прайс
     [ObservableProperty] private bool _hasMultiplePriceLists;             // селектор виден только при 2+ прайсах
     private bool _suppressPriceListSearch;                                // при стартовой выборке — один поиск после загрузки
+    private string? _locationsError;                                      // why the consignee list did not load
     [ObservableProperty] private string? _selectedBaseName;
     [ObservableProperty] private string? _selectedMg;
     [ObservableProperty] private OfferRow? _selectedOffer;

@@ -43,7 +43,9 @@ public partial class SettingsWindow : Window
             var font = vm.SelectedFont == "По умолчанию" ? null : vm.SelectedFont;
             SettingsStore.Current.FontFamily = font;
             SettingsStore.Current.UiScale = vm.SelectedScale;
-            SettingsStore.Current.DefaultLocationId = vm.SelectedLocation?.BuyerLocationId;
+            // An empty list (not loaded, or its load failed) offers no choice, so the saved one stays.
+            if (vm.DefaultLocations.Count > 0)
+                SettingsStore.Current.DefaultLocationId = vm.SelectedLocation?.BuyerLocationId;
             SettingsStore.Save();
             if (Application.Current is { } app)
                 app.RequestedThemeVariant = vm.ThemeIndex == 1 ? ThemeVariant.Dark : ThemeVariant.Light;
