@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Gardador.Avalonia.Views;
+
+public partial class LoginView : UserControl
+{
+    public LoginView()
+    {
+        InitializeComponent();
+    }
+}
