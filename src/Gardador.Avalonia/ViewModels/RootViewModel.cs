@@ -25,16 +25,16 @@ public class RootViewModel : ViewModelBase
     /// </summary>
     private async void TryDevAutoLogin()
     {
-        var u = Environment.GetEnvironmentVariable("ELF_DEV_USER");
-        var c = Environment.GetEnvironmentVariable("ELF_DEV_PASS");
-        if (string.IsNullOrWhiteSpace(u) || string.IsNullOrWhiteSpace(c)) return;
+        var user = Environment.GetEnvironmentVariable("ELF_DEV_USER");
+        var password = Environment.GetEnvironmentVariable("ELF_DEV_PASS");
+        if (string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(password)) return;
         try
         {
-            var res = await new ApiClient().LoginAsync(u, c);
+            var res = await new ApiClient().LoginAsync(user, password);
             // The session is filled before OnLoggedIn, which saves it and swaps to the shell.
             Session.Current.Token = res.Token;
             Session.Current.Role = res.Role;
-            Session.Current.Username = u;
+            Session.Current.Username = user;
             OnLoggedIn();
         }
         catch { /* ignore — login screen stays visible */ }

@@ -47,10 +47,10 @@ public partial class PriceListView : UserControl
             // The first digit typed on a newly selected row replaces its quantity instead of
             // appending to it.
             if (!ReferenceEquals(_typingRow, row)) { row.OrderQty = 0; _typingRow = row; }
-            decimal nv = row.OrderQty * 10 + digit;
+            decimal newQty = row.OrderQty * 10 + digit;
             // A digit that would push the quantity past 100000 is ignored. For example, 12345
             // followed by 6 stays 12345.
-            if (nv <= 100_000) row.OrderQty = nv;
+            if (newQty <= 100_000) row.OrderQty = newQty;
             e.Handled = true;
             return;
         }
