@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Media;
 using Avalonia.Styling;
 using Gardador.Avalonia.ViewModels;
 using Gardador.Avalonia.Views;
@@ -21,7 +22,7 @@ public class App : Application
         var app = Application.Current;
         // The key must match "AppFontFamily" in App.axaml.
         if (app != null)
-            app.Resources["AppFontFamily"] = new global::Avalonia.Media.FontFamily(family);
+            app.Resources["AppFontFamily"] = new FontFamily(family);
     }
 
     public static void ApplyScale(double scale)

@@ -57,7 +57,7 @@ public partial class OrdersViewModel : ViewModelBase
             // exist.
             SelectedOrder = Orders.FirstOrDefault();
         }
-        catch (System.Exception ex) { Status = ex.Message; }
+        catch (Exception ex) { Status = ex.Message; }
         finally { Busy = false; }
     }
 
@@ -82,7 +82,7 @@ public partial class OrdersViewModel : ViewModelBase
             await LoadAsync();
             Status = done;
         }
-        catch (System.Exception ex) { Status = "Ошибка отправки: " + ex.Message; }
+        catch (Exception ex) { Status = "Ошибка отправки: " + ex.Message; }
         finally { Busy = false; }
     }
 
@@ -176,9 +176,9 @@ public partial class OrdersViewModel : ViewModelBase
             Busy = true;
             // Null is returned both for an unsuitable selection and for a failed download; only
             // the latter sets Status.
-            return await _api.GetInvoiceDbfAsync(o.OrderId!);
+            return await _api.GetInvoiceDbfAsync(o.OrderId);
         }
-        catch (System.Exception ex) { Status = "Ошибка: " + ex.Message; return null; }
+        catch (Exception ex) { Status = "Ошибка: " + ex.Message; return null; }
         finally { Busy = false; }
     }
 }

@@ -155,7 +155,7 @@ public partial class PriceListViewModel : ViewModelBase
     {
         // A trade name wins outright, and dosage stripping applies only to the drug name. For
         // example, "Парацетамол 500 мг" with no trade name becomes "Парацетамол".
-        if (!string.IsNullOrWhiteSpace(tradeName)) return tradeName!.Trim();
+        if (!string.IsNullOrWhiteSpace(tradeName)) return tradeName.Trim();
         var s = drugName ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(dosage))
         {
@@ -248,7 +248,7 @@ public partial class PriceListViewModel : ViewModelBase
             var sign = await _api.NextGlobalSignAsync();
             var draft = new DraftOrder
             {
-                Number = string.IsNullOrWhiteSpace(sign) ? $"ЧРН-{DateTime.Now:HHmmss}" : sign!,
+                Number = string.IsNullOrWhiteSpace(sign) ? $"ЧРН-{DateTime.Now:HHmmss}" : sign,
                 LocationId = SelectedLocation?.BuyerLocationId,
                 LocationAddress = SelectedLocation?.Address,
                 Comment = string.IsNullOrWhiteSpace(Comment) ? null : Comment.Trim(),

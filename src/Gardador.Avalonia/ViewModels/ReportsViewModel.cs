@@ -35,8 +35,8 @@ public sealed class ReportRow
 
 public partial class ReportsViewModel : ViewModelBase
 {
-    private readonly ApiClient _api = new(null);
-    private System.Collections.Generic.List<BuyerReportLineDto> _lines = new();
+    private readonly ApiClient _api = new();
+    private List<BuyerReportLineDto> _lines = new();
 
     public string[] ReportTypes { get; } = { "Мои заказы", "По поставщикам", "По товарам", "По аптекам" };
     public string[] AiFormats { get; } = { "Word", "Excel" };
@@ -48,7 +48,7 @@ public partial class ReportsViewModel : ViewModelBase
     [ObservableProperty] private DateTimeOffset _dateFrom = DateTimeOffset.Now.AddMonths(-1);
     [ObservableProperty] private DateTimeOffset _dateTo = DateTimeOffset.Now;
     [ObservableProperty] private int _selectedReportIndex;
-    [ObservableProperty] private int _selectedAiFormat = 0;
+    [ObservableProperty] private int _selectedAiFormat;
     [ObservableProperty] private string _aiPrompt = "";
     [ObservableProperty] private string _totals = "";
     [ObservableProperty] private string? _status;
@@ -156,15 +156,15 @@ public partial class ReportsViewModel : ViewModelBase
     }
 
     // Агрегация строк отчёта: каждый тип группирует одни и те же выгруженные строки по-своему.
-    private static (System.Collections.Generic.List<ReportColumn>, System.Collections.Generic.List<string[]>) Aggregate(
-        System.Collections.Generic.List<BuyerReportLineDto> lines, int type)
+    private static (List<ReportColumn>, List<string[]>) Aggregate(
+        List<BuyerReportLineDto> lines, int type)
     {
         // Any unknown index falls to the order list.
         switch (type)
         {
             case 1: // По поставщикам
             {
-                var cols = new System.Collections.Generic.List<ReportColumn>
+                var cols = new List<ReportColumn>
                 {
                     new() { Header = "Поставщик", Stretch = true },
                     new() { Header = "Заказов", Weight = 90, Numeric = true },
@@ -179,7 +179,7 @@ public partial class ReportsViewModel : ViewModelBase
             }
             case 2: // По товарам
             {
-                var cols = new System.Collections.Generic.List<ReportColumn>
+                var cols = new List<ReportColumn>
                 {
                     new() { Header = "Товар", Stretch = true },
                     new() { Header = "Код", Weight = 100 },
@@ -199,7 +199,7 @@ public partial class ReportsViewModel : ViewModelBase
             }
             case 3: // По аптекам
             {
-                var cols = new System.Collections.Generic.List<ReportColumn>
+                var cols = new List<ReportColumn>
                 {
                     new() { Header = "Аптека", Stretch = true },
                     new() { Header = "Заказов", Weight = 90, Numeric = true },
@@ -214,7 +214,7 @@ public partial class ReportsViewModel : ViewModelBase
             }
             default: // Мои заказы
             {
-                var cols = new System.Collections.Generic.List<ReportColumn>
+                var cols = new List<ReportColumn>
                 {
                     new() { Header = "Дата", Weight = 105 },
                     new() { Header = "Номер", Weight = 138 },

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Gardador.Avalonia.ViewModels;
+using Gardador.Core;
 
 namespace Gardador.Avalonia.Views;
 
@@ -24,7 +25,7 @@ public partial class InvoicesView : UserControl
             return;
         }
 
-        Gardador.Core.InvoiceDbfResult? result;
+        InvoiceDbfResult? result;
         try
         {
             result = await vm.FetchInvoiceAsync();

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -20,7 +21,7 @@ public static class MessageDialog
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = new StackPanel
             {
-                Margin = new global::Avalonia.Thickness(20),
+                Margin = new Thickness(20),
                 Spacing = 16,
                 Children = { new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }, ok },
             },

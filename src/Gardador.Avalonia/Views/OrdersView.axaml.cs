@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Gardador.Avalonia.ViewModels;
+using Gardador.Core;
 
 namespace Gardador.Avalonia.Views;
 
@@ -23,7 +24,7 @@ public partial class OrdersView : UserControl
         if (vm is null) return;
 
         // 1) Запросить накладную
-        Gardador.Core.InvoiceDbfResult result;
+        InvoiceDbfResult? result;
         try
         {
             result = await vm.FetchInvoiceAsync();

@@ -40,7 +40,7 @@ public partial class SettingsWindow : Window
             SettingsStore.Current.Theme = vm.ThemeIndex == 1 ? "Dark" : "Light";
             // The "По умолчанию" entry stands for no custom font and is stored and applied as
             // null.
-            var font = vm.SelectedFont == "По умолчанию" ? null : vm.SelectedFont;
+            var font = vm.SelectedFont == SettingsViewModel.DefaultFontChoice ? null : vm.SelectedFont;
             SettingsStore.Current.FontFamily = font;
             SettingsStore.Current.UiScale = vm.SelectedScale;
             // An empty list (not loaded, or its load failed) offers no choice, so the saved one stays.

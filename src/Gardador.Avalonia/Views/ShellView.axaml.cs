@@ -1,7 +1,11 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Gardador.Avalonia.ViewModels;
+using Gardador.Core;
 
 namespace Gardador.Avalonia.Views;
 
@@ -16,8 +20,8 @@ public partial class ShellView : UserControl
     private async void OnSettingsClick(object? sender, RoutedEventArgs e)
     {
         var win = new SettingsWindow { DataContext = new SettingsViewModel() };
-        var owner = (global::Avalonia.Application.Current?.ApplicationLifetime
-                     as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+        var owner = (Application.Current?.ApplicationLifetime
+                     as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         if (owner is not null) await win.ShowDialog(owner);
         else win.Show();
     }
@@ -39,16 +43,16 @@ public partial class ShellView : UserControl
             // With no entry assembly, the version counts as 0.0.0.0.
             var current = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version
                           ?? new Version(0, 0, 0, 0);
-            var info = await Gardador.Core.UpdateService.CheckAsync(current);
+            var info = await UpdateService.CheckAsync(current);
             if (info is null || !info.Available) return;
 
-            await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+            await Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 var win = new UpdateWindow();
                 // The view model gets win.Close so it can close its own window.
                 win.DataContext = new UpdateViewModel(info, win.Close);
-                var owner = (global::Avalonia.Application.Current?.ApplicationLifetime
-                             as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)
+                var owner = (Application.Current?.ApplicationLifetime
+                             as IClassicDesktopStyleApplicationLifetime)
                             ?.MainWindow;
                 if (owner is not null) await win.ShowDialog(owner);
                 else win.Show();
